@@ -102,9 +102,9 @@ namespace special_symbols
             // 初始化集合
             SyllableSymbol = new ObservableCollection<string>(SplitSymbols(syllableSymbols));
             OtherSymbol = new ObservableCollection<string>(SplitSymbols(otherSymbol));
-            NumberSymbol = new ObservableCollection<string>(numberSymbol.SelectMany(s => SplitSymbolsWithSpace(s)));
-            DigitSymbol = new ObservableCollection<string>(digitSymbol.SelectMany(s => SplitSymbolsWithSpace(s)));
-            LatinSymbol = new ObservableCollection<string>(latinSymbol.SelectMany(s => SplitSymbolsWithSpace(s)));
+            NumberSymbol = new ObservableCollection<string>(numberSymbol.SelectMany(s => SplitSymbols(s)));
+            DigitSymbol = new ObservableCollection<string>(digitSymbol.SelectMany(s => SplitSymbols(s)));
+            LatinSymbol = new ObservableCollection<string>(latinSymbol.SelectMany(s => SplitSymbols(s)));
 
             PunctuationSymbol = new ObservableCollection<ObservableCollection<string>>();
             foreach (var item in punctuationSymbol)
