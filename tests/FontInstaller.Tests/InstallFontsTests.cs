@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace FontInstaller.Tests
@@ -16,7 +17,7 @@ namespace FontInstaller.Tests
             .Single(a => a.Key == "FontInstallerExe").Value!;
 
         [Fact]
-        public void InstallsNewFontsReplacesOnlyTheNamedOneAndReportsBrokenFiles()
+        public async Task InstallsNewFontsReplacesOnlyTheNamedOneAndReportsBrokenFiles()
         {
             string root = Directory.CreateTempSubdirectory("fontinstaller-").FullName;
             try
@@ -46,11 +47,11 @@ namespace FontInstaller.Tests
                 start.Environment["XDG_CONFIG_HOME"] = config;
                 start.Environment["MONO_IOMAP"] = "all";
                 using var process = Process.Start(start)!;
-                string error = process.StandardError.ReadToEndAsync().Result;
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
+                Task<string> error = process.StandardError.ReadToEndAsync();
+                string output = await process.StandardOutput.ReadToEndAsync();
+                await process.WaitForExitAsync();
 
-                Assert.True(process.ExitCode == 0, error);
+                Assert.True(process.ExitCode == 0, await error);
                 Assert.Equal("安装字体 broken.ttf 失败: 字体注册失败", output);
                 Assert.Equal(
                     new[] { "DejaVuSans.ttf", "DejaVuSansMono.ttf", "DejaVuSerif.ttf", "EvrevanQaganTig.ttf", "broken.ttf" },
