@@ -46,6 +46,7 @@ namespace FontInstaller.Tests
                 start.Environment["WINDIR"] = windir;
                 start.Environment["XDG_CONFIG_HOME"] = config;
                 start.Environment["MONO_IOMAP"] = "all";
+                start.Environment["LC_ALL"] = "C.UTF-8";
                 using var process = Process.Start(start)!;
                 Task<string> error = process.StandardError.ReadToEndAsync();
                 string output = await process.StandardOutput.ReadToEndAsync();
