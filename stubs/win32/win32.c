@@ -84,7 +84,7 @@ int WriteProfileString(const char *section, const char *key, const char *value)
     char *text;
     const char *p, *cut = NULL, *resume = NULL;
     FILE *f;
-    int in_section = 0, ok;
+    int in_section = 0, found, ok;
 
     if (!windir || snprintf(path, sizeof path, "%s/win.ini", windir) >= (int)sizeof path)
         return 0;
@@ -110,17 +110,15 @@ int WriteProfileString(const char *section, const char *key, const char *value)
         free(text);
         return 0;
     }
-    if (cut) {
-        fwrite(text, 1, cut - text, f);
-        if (cut > text && cut[-1] != '\n')
-            fputs("\r\n", f);
-        fprintf(f, "%s=%s\r\n%s", key, value, resume);
-    } else {
-        fputs(text, f);
-        if (*text && text[strlen(text) - 1] != '\n')
-            fputs("\r\n", f);
-        fprintf(f, "[%s]\r\n%s=%s\r\n", section, key, value);
-    }
+    /* No section found: it is added at the end. */
+    if (!(found = cut != NULL))
+        cut = resume = text + strlen(text);
+    fwrite(text, 1, cut - text, f);
+    if (cut > text && cut[-1] != '\n')
+        fputs("\r\n", f);
+    if (!found)
+        fprintf(f, "[%s]\r\n", section);
+    fprintf(f, "%s=%s\r\n%s", key, value, resume);
     ok = fclose(f) == 0;
     free(text);
     return ok;
