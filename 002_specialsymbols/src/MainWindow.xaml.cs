@@ -39,6 +39,11 @@ namespace special_symbols
 
         private static bool Inputing { get; set; }
 
+        // The user's text that the queued restores put back, and how many of them still wait. A
+        // click while one waits keeps that text instead of reading the last symbol as its own.
+        private string pendingOriginalClipboard = "";
+        private int pendingRestores;
+
         private void MainWindow_SourceInitialized(object sender, EventArgs e)
         {
             IntPtr handle = new WindowInteropHelper(this).Handle;
@@ -169,7 +174,7 @@ namespace special_symbols
                 {
                     try
                     {
-                        originalClipboard = Clipboard.GetText();
+                        originalClipboard = pendingRestores > 0 ? pendingOriginalClipboard : Clipboard.GetText();
                         originalContentCaptured = true;
                         break;
                     }
@@ -217,13 +222,19 @@ namespace special_symbols
             {
                 // The restore waits 200 ms on a pool thread so the target application can read the
                 // symbol before the old text returns. It is marshalled through Dispatcher.Invoke
-                // because WPF clipboard calls must run on the UI thread.
+                // because WPF clipboard calls must run on the UI thread. Only the last of several
+                // queued restores writes the text, so it does not overwrite a later symbol.
+                pendingOriginalClipboard = originalClipboard;
+                pendingRestores++;
                 ThreadPool.QueueUserWorkItem(_ =>
                 {
                     try
                     {
                         Thread.Sleep(200); // 给用户留出操作时间
-                        Dispatcher.Invoke(() => Clipboard.SetText(originalClipboard));
+                        Dispatcher.Invoke(() =>
+                        {
+                            if (--pendingRestores == 0) Clipboard.SetText(originalClipboard);
+                        });
                     }
                     catch
                     {
