@@ -60,7 +60,7 @@ namespace special_symbols
             InitializeSymbols();
             // The window handle exists only from SourceInitialized on, so the style is changed
             // there, not in the constructor.
-            this.SourceInitialized += new EventHandler(MainWindow_SourceInitialized);
+            SourceInitialized += MainWindow_SourceInitialized;
             // The collections raise no change notification, so they are filled before DataContext
             // is set and the bindings read them then.
             DataContext = this;
