@@ -116,13 +116,11 @@ namespace special_symbols
             {
                 if (item.Contains(" "))
                 {
-                    var chars = SplitSymbolsWithSpace(item);
-                    PunctuationSymbol.Add(new ObservableCollection<string>(chars));
+                    PunctuationSymbol.Add(new ObservableCollection<string>(SplitSymbolsWithSpace(item)));
                 }
                 else
                 {
-                    var chars = SplitSymbols(item);
-                    PunctuationSymbol.Add(new ObservableCollection<string>(chars));
+                    PunctuationSymbol.Add(new ObservableCollection<string>(SplitSymbols(item)));
                 }
             }
         }
